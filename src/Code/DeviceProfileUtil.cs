@@ -201,7 +201,7 @@ namespace SolvoNo
         {
             return (m_Settings == null) ? false : m_Settings.Remove(setname);
         }
-        public object GetSettings(string setname, object defval)
+        public object GetSettings(string setname, object defval = null)
         {
             if (m_Settings == null)
                 return defval;
