@@ -375,7 +375,7 @@ namespace SolvoNo
                     {
                         if (existdev.TryGetValue(DeviceKey_InfoCheckSum, out wporp))
                         {
-                            if ((uint)checksum == (uint)wporp)
+                            if (wporp != null && (uint)checksum == (uint)wporp)
                             {
                                 // not changed
                                 if (isNewAlive)
