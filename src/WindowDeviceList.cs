@@ -117,7 +117,7 @@ namespace SolvoNo
             string selfpath = Path.GetDirectoryName(m_ExeFullPath);
             string iniPath = Path.Combine(selfpath, BELMEZA_CONFIG_FILE_NAME);
 
-            string BeanName = null, ModuleName = null;
+            string CompanyName = null, ModuleName = null;
             if (File.Exists(iniPath))
             {
                 foreach (string cfgline in File.ReadAllLines(iniPath))
@@ -125,16 +125,16 @@ namespace SolvoNo
                     if (cfgline.StartsWith("module="))
                         ModuleName = cfgline.Substring(7);
                     else if (cfgline.StartsWith("Company="))
-                        BeanName = cfgline.Substring(8);
+                        CompanyName = cfgline.Substring(8);
                 }
             }
 
-            if (BeanName == null || ModuleName == null)
+            if (CompanyName == null || ModuleName == null)
             {
                 Environment.Exit(1);
             }
 
-            string MutexName = BeanName + " " + ModuleName + " Network Scanner Finder";
+            string MutexName = CompanyName + " " + ModuleName + " Network Scanner Finder";
 
             //---------------------------------------------------------
             if (bQuitting)
@@ -163,7 +163,7 @@ namespace SolvoNo
             }
 
             //---------------------------------------------------------
-            m_IniFullPathName = Environment.GetEnvironmentVariable("APPDATA") + "\\" + BeanName
+            m_IniFullPathName = Environment.GetEnvironmentVariable("APPDATA") + "\\" + CompanyName
                 + "\\" + ModuleName;
             try
             {
@@ -182,7 +182,7 @@ namespace SolvoNo
 
             m_DeviceProfiles = DeviceProfileManager.GetFromIniFile(m_IniFullPathName);
             if (m_DeviceProfiles == null) {
-                string altPath = Environment.GetEnvironmentVariable("ALLUSERSPROFILE") + "\\" + BeanName
+                string altPath = Environment.GetEnvironmentVariable("ALLUSERSPROFILE") + "\\" + CompanyName
                     + "\\" + ModuleName + "\\" + SANE_CONFIG_FILE_NAME;
                 m_DeviceProfiles = DeviceProfileManager.GetFromIniFile(altPath);
                 if (m_DeviceProfiles == null) {
