@@ -191,18 +191,18 @@ namespace SolvoNo
                 } else {
                     m_IniFullPathName = altPath;
                     m_DeviceProfiles.ReadOnly = true;
-                    if (m_DeviceProfiles.GetSettings("AutoStartFinder") == null) {
+                    if (m_DeviceProfiles.GetSettings(DeviceProfileManager.SettingKey_AutoStart) == null) {
                         SetAutoStart(true);
                     }
                 }
             } else {
-                if (m_DeviceProfiles.GetSettings("AutoStartFinder") == null) {
+                if (m_DeviceProfiles.GetSettings(DeviceProfileManager.SettingKey_AutoStart) == null) {
                     SetAutoStart(true);
                 }
             }
 
             ResourceDictionary languageResource = new ResourceDictionary();
-            string displaylang = (string)m_DeviceProfiles.GetSettings("FinderDisplayLanguage");
+            string displaylang = (string)m_DeviceProfiles.GetSettings(DeviceProfileManager.SettingKey_Language);
             if (displaylang == null) {
                 if ((displaylang = GetLanguageFromCultureInfo(CultureInfo.CurrentUICulture)) == null)
                     displaylang = "eng";
@@ -270,7 +270,7 @@ namespace SolvoNo
                 m_DeviceInfoList = new List<DeviceInfo>();
 
             // Write debug log
-            string logfile = (string)m_DeviceProfiles.GetSettings("LogFile");
+            string logfile = (string)m_DeviceProfiles.GetSettings(DeviceProfileManager.SettingKey_LogFile);
             if (!string.IsNullOrEmpty(logfile))
                 WriteInitialLogFile(logfile);
 
@@ -278,7 +278,7 @@ namespace SolvoNo
             DeviceListBox.ItemsSource = m_DeviceInfoList;
 
             // load AutoStart config if there is
-            AutoStart.IsChecked = (((string)m_DeviceProfiles.GetSettings("AutoStartFinder", "1")) != "0");
+            AutoStart.IsChecked = (((string)m_DeviceProfiles.GetSettings(DeviceProfileManager.SettingKey_AutoStart, "1")) != "0");
 
             m_OfflineTimeoutTimer = new System.Threading.Timer(UpdateDeviceFromTimer);
 
@@ -424,7 +424,7 @@ namespace SolvoNo
             }
             ctxmenu.Items.Add(selectDeviceMenu);
 
-            string displaylang = (string)m_DeviceProfiles.GetSettings("FinderDisplayLanguage");
+            string displaylang = (string)m_DeviceProfiles.GetSettings(DeviceProfileManager.SettingKey_Language);
             
             foreach (ToolStripItem item in languageMenu.DropDownItems) {
                 if (item is System.Windows.Forms.ToolStripMenuItem) {
@@ -461,11 +461,11 @@ namespace SolvoNo
         {
             System.Windows.Forms.ToolStripMenuItem item = (System.Windows.Forms.ToolStripMenuItem)sender;
 
-            string displaylang = (string)m_DeviceProfiles.GetSettings("FinderDisplayLanguage");
+            string displaylang = (string)m_DeviceProfiles.GetSettings(DeviceProfileManager.SettingKey_Language);
             if (displaylang != (string)item.Tag) {
                 bool bWriteFile = ((string)item.Tag == null)
-                    ? m_DeviceProfiles.RemoveSettings("FinderDisplayLanguage")
-                    : m_DeviceProfiles.SetSettings("FinderDisplayLanguage", (string)item.Tag);
+                    ? m_DeviceProfiles.RemoveSettings(DeviceProfileManager.SettingKey_Language)
+                    : m_DeviceProfiles.SetSettings(DeviceProfileManager.SettingKey_Language, (string)item.Tag);
                 if (bWriteFile) {
                     m_DeviceProfiles.SaveAsIniFile(m_IniFullPathName);
 
@@ -697,7 +697,7 @@ namespace SolvoNo
         private void UpdateDeviceStatus()
         {
             m_OfflineTimeoutTimer.Change(
-                m_DeviceProfiles.UpdateDeviceStatus() ? 15000 : Timeout.Infinite,
+                m_DeviceProfiles.UpdateDeviceStatus() ? DeviceProfileManager.Const_KeepAliveTimeOut : Timeout.Infinite,
                 Timeout.Infinite);
         }
         private bool SetAutoStart(bool bAutoStart)
@@ -717,7 +717,7 @@ namespace SolvoNo
 
             key.Close();
 
-            m_DeviceProfiles.SetSettings("AutoStartFinder", bAutoStart ? "1" : "0");
+            m_DeviceProfiles.SetSettings(DeviceProfileManager.SettingKey_AutoStart, bAutoStart ? "1" : "0");
             m_DeviceProfiles.SaveAsIniFile(m_IniFullPathName);
 
             return true;
