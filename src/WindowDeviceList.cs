@@ -397,7 +397,7 @@ namespace SolvoNo
             ToolStripLabel li = new ToolStripLabel();
             string activeDevID = m_DeviceProfiles.ActiveDevice;
             li.Text = (activeDevID == null) ? "No device" 
-                : ((DeviceInfo)m_DeviceProfiles.ToDeviceInfoFromID(activeDevID)).Device_Name;
+                : m_DeviceProfiles.ToDeviceInfoFromID(activeDevID).Device_Name;
             ctxmenu.Items.Add(li);
             ctxmenu.Items.Add(new ToolStripSeparator());
 
@@ -640,7 +640,7 @@ namespace SolvoNo
 
             //------------------------------------------------------------------------
             if (recvsize > 10 && recvbuf[0] == 0x33 && recvbuf[1] == 0x0e
-                    && recvbuf[2] == 0x3b && recvbuf[3] == 0x0001)
+                    && recvbuf[2] == 0x3b && recvbuf[3] == 0x01)
             {
                 try
                 {
