@@ -133,10 +133,10 @@ namespace SolvoNo
             }
             else
             {
-                object forPrevActDev;
-                if (m_Settings.TryGetValue(SettingKey_ActiveDevice, out forPrevActDev))
+                object prevactdev;
+                if (m_Settings.TryGetValue(SettingKey_ActiveDevice, out prevactdev))
                 {
-                    if ((string)forPrevActDev == actdevstr)
+                    if ((string)prevactdev == actdevstr)
                         return false;
                     m_Settings[SettingKey_ActiveDevice] = actdevstr;
                     return true;
@@ -264,11 +264,11 @@ namespace SolvoNo
                     dproflist.Add(dpname, dprof);
             }
             retMgr.m_DeviceProfiles = dproflist;
-            object forSettings;
-            if (retMgr.m_Settings != null && retMgr.m_Settings.TryGetValue(SettingKey_ActiveDevice, out forSettings))
+            object actdvobj;
+            if (retMgr.m_Settings != null && retMgr.m_Settings.TryGetValue(SettingKey_ActiveDevice, out actdvobj))
             {
                 // set active device
-                string actdvstr = (string)forSettings;
+                string actdvstr = (string)actdvobj;
                 foreach (string actdv in actdvstr.Split(','))
                 {
                     retMgr.SetActiveDevice(actdv);
@@ -541,13 +541,13 @@ namespace SolvoNo
                 }
                 else
                 {
-                    string snext = dpropkv.Value.TryGetValue("PROP_DevID", out wpolv) ? ((string)wpolv) : dpropkv.Key;
-                    if (!devinfos.TryGetValue(snext, out olddevinfo))
+                    string devid = dpropkv.Value.TryGetValue("PROP_DevID", out wpolv) ? ((string)wpolv) : dpropkv.Key;
+                    if (!devinfos.TryGetValue(devid, out olddevinfo))
                     {
                         olddevinfo = new DeviceInfo();
-                        devinfos.Add(snext, olddevinfo);
+                        devinfos.Add(devid, olddevinfo);
                     }
-                    UpdateDeviceInfo(olddevinfo, snext, dpropkv.Key, dpropkv.Value);
+                    UpdateDeviceInfo(olddevinfo, devid, dpropkv.Key, dpropkv.Value);
                     dpropkv.Value.Add(DeviceKey_DeviceInfo, olddevinfo);
                 }
             }
@@ -567,9 +567,9 @@ namespace SolvoNo
                 }
                 else
                 {
-                    string didx = prop.TryGetValue("PROP_DevID", out wpolv) ? ((string)wpolv) : devmac;
+                    string devid = prop.TryGetValue("PROP_DevID", out wpolv) ? ((string)wpolv) : devmac;
                     DeviceInfo retinfo = new DeviceInfo();
-                    UpdateDeviceInfo(retinfo, didx, devmac, prop);
+                    UpdateDeviceInfo(retinfo, devid, devmac, prop);
                     prop.Add(DeviceKey_DeviceInfo, retinfo);
                     return retinfo;
                 }
