@@ -182,8 +182,8 @@ namespace SolvoNo
             }
 
             abe = (AppBarEdge)Marshal.ReadInt32(lpData, APPBARDATA_OFFSET_UEDGE);
-            rc.X = (double)Marshal.ReadInt32(lpData, APPBARDATA_OFFSET_RC);
-            rc.Y = (double)Marshal.ReadInt32(lpData, APPBARDATA_OFFSET_RC + 4);
+            rc.X = Marshal.ReadInt32(lpData, APPBARDATA_OFFSET_RC);
+            rc.Y = Marshal.ReadInt32(lpData, APPBARDATA_OFFSET_RC + 4);
             rc.Width = Marshal.ReadInt32(lpData, APPBARDATA_OFFSET_RC + 8) - rc.X;
             rc.Height = Marshal.ReadInt32(lpData, APPBARDATA_OFFSET_RC + 12) - rc.Y;
 
